@@ -58,7 +58,7 @@ namespace CVLauncher
                     arg.isComp = true;
                 }
 
-                wc.Dispose();
+                wc?.Dispose();
                 wc = null;
 
                 arg.current = arg.end;

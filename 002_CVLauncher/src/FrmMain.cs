@@ -104,6 +104,8 @@ namespace CVLauncher
 
                 System.Windows.Forms.MessageBox.Show(CustomString.Msg_DownloadFileBroken, Text);
 
+                //無効なままでは閉じられない環境（Mono）があるため戻してから閉じる
+                Enabled = true;
                 Close();
                 return;
             }
