@@ -96,8 +96,11 @@ namespace CVLauncher
             {
                 try
                 {
-                    while(System.Diagnostics.Process.GetProcessById(param.pid)!=null)
+                    //開いたままのハンドルが終了したプロセスを残す環境（Mono）があるため毎回閉じる
+                    System.Diagnostics.Process proc;
+                    while((proc = System.Diagnostics.Process.GetProcessById(param.pid))!=null)
                     {
+                        proc.Dispose();
                         System.Threading.Thread.Sleep(100);
                     }
                 }
