@@ -129,6 +129,7 @@ namespace CVLauncher.Tests
             var process = Start(Launcher);
             var read = process.StandardOutput.ReadToEndAsync();
             string dialog = WaitForWindow("Browse For Folder");
+            System.Threading.Thread.Sleep(500); // lets it draw its folders before the click
             Click(dialog, 100, 102);
             Click(WaitForWindow(button));
             Assert.True(read.Wait(60000), "the install is still running after a minute");
