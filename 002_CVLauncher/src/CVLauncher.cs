@@ -235,7 +235,7 @@ namespace CVLauncher
         void DelFolder()
         {
             string batpath = string.Format("{0}/uninstall.bat", ClientInstallFolder);
-            string bats = string.Format("@timeout /t 2\r\n@del /f /q \"{0}\"", ClientInstallFolder);
+            string bats = string.Format("@timeout /t 2\r\n@rmdir /s /q \"{0}\"", ClientInstallFolder);
             System.IO.File.WriteAllText(batpath, bats);
 
             System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo();

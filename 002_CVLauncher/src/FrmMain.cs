@@ -110,7 +110,11 @@ namespace CVLauncher
                 return;
             }
 
-            PrgBar.Value = (int)((arg.current*100)/arg.end);
+            //サイズ不明（-1）や進捗通知のないまま完了（0）の場合は進捗を更新しない
+            if (arg.end > 0)
+            {
+                PrgBar.Value = (int)((arg.current*100)/arg.end);
+            }
             LblPercent.Text = string.Format("{0}%", PrgBar.Value);
 
             if (arg.isComp)
@@ -197,6 +201,8 @@ namespace CVLauncher
                         }
                         else
                         {
+                            //フォルダのエントリを持たないzipもあるため親フォルダを作る
+                            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
                             System.IO.Compression.ZipFileExtensions.ExtractToFile(entry, path, true);
                         }
                     }

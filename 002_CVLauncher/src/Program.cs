@@ -234,7 +234,9 @@ namespace CVLauncher
 
             string path = CustomString.ClientExecute;
 
-            string arg2 = string.Format("{0} {1}", CustomString.ClientArgPref, arg);
+            //トークンは一つの引数として渡すため、Windows のコマンドライン規則で引用する
+            string token = System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1");
+            string arg2 = string.Format("{0} \"{1}\"", CustomString.ClientArgPref, token);
 
             if (Configure.IsAdministrator())
             {

@@ -38,9 +38,10 @@ namespace CVLauncher.Tests
         {
             using (var box = new Sandbox())
             {
-                string output = box.Run(box.Launcher, "caravanstoriestw:to%20ken");
+                string output = box.Run(box.Launcher, "caravanstoriestw:to%20%20%22ken%22");
 
-                Assert.Equal("Caravan.exe --link_login_token to ken\n", output);
+                Assert.Equal("Caravan.exe --link_login_token to  \"ken\"\n", output);
+                Assert.True(File.Exists(Path.Combine(box.ClientFolder, "Caravan_Data/level")));
                 Assert.Equal(File.ReadAllText(Path.Combine(box.Cdn, "gate/prd/windows/version.json")), File.ReadAllText(Path.Combine(box.ClientFolder, "latest.json")));
                 Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(box.Launcher), "CLRPlugin.dll")));
             }
@@ -62,7 +63,7 @@ namespace CVLauncher.Tests
         }
 
         [Fact]
-        public void UnregisterFromTheInstalledCopyRemovesTheKeysAndEmptiesTheFolder()
+        public void UnregisterFromTheInstalledCopyRemovesTheKeysAndTheFolder()
         {
             using (var box = new Sandbox())
             {
@@ -72,7 +73,7 @@ namespace CVLauncher.Tests
 
                 Assert.Null(box.RegistryValue(Sandbox.ProtocolCommand, ""));
                 Assert.Null(box.RegistryValue(Sandbox.UninstallEntry, "UninstallString"));
-                Assert.Empty(Directory.GetFileSystemEntries(box.InstallFolder));
+                Assert.False(Directory.Exists(box.InstallFolder));
             }
         }
 

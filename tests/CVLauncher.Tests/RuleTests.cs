@@ -76,6 +76,22 @@ namespace CVLauncher.Tests
         }
 
         [Fact]
+        public void EmptyClientDownloadIsReportedBroken()
+        {
+            using (var box = new Sandbox())
+            {
+                box.SetCdnFile("app/windows/latest.zip", "");
+
+                int messages;
+                string output = box.Run(box.Launcher, out messages, "caravanstoriestw:abc");
+
+                // The broken download, then the client that can't start, which opens the portal.
+                Assert.Equal(2, messages);
+                Assert.Equal("browser: " + box.Url("portal/") + "\n", output);
+            }
+        }
+
+        [Fact]
         public void CancelStopsTheDownloadWithTheMessageAndGoesOn()
         {
             using (var box = new Sandbox())
