@@ -15,7 +15,7 @@ namespace CVLauncher
         /// <summary>
         /// 登録操作の結果
         /// </summary>
-        public enum EResist
+        public enum EResult
         {
             /// <summary>
             /// [登録処理] 権限がなく昇格を試みました
@@ -81,7 +81,7 @@ namespace CVLauncher
         /// 登録を行う
         /// </summary>
         /// <returns></returns>
-        public EResist Regist()
+        public EResult Regist()
         {
             if (regStat == ERegistStat.None)
             {
@@ -94,22 +94,22 @@ namespace CVLauncher
                 {
                     if (!Runasadmin("-reg"))
                     {
-                        return EResist.RunasCanceled;
+                        return EResult.RunasCanceled;
                     }
 
-                    return EResist.Runas;
+                    return EResult.Runas;
                 }
                 Regist(false);
             }
 
-            return EResist.Registed;
+            return EResult.Registed;
         }
 
         /// <summary>
         /// 登録解除を行う
         /// </summary>
         /// <returns></returns>
-        public EResist Unregist()
+        public EResult Unregist()
         {
             if (regStat == ERegistStat.None)
             {
@@ -122,15 +122,15 @@ namespace CVLauncher
                 {
                     if (!Runasadmin("-unreg"))
                     {
-                        return EResist.RunasCanceled;
+                        return EResult.RunasCanceled;
                     }
 
-                    return EResist.Runas;
+                    return EResult.Runas;
                 }
                 Regist(true);
             }
 
-            return EResist.Unregisted;
+            return EResult.Unregisted;
         }
 
         public static string GetProcessArg()
@@ -144,7 +144,7 @@ namespace CVLauncher
         /// <summary>
         /// インストールする
         /// </summary>
-        public void InstallLuncher()
+        public void InstallLauncher()
         {
             string filepath = System.Windows.Forms.Application.ExecutablePath;
             string filename = System.IO.Path.GetFileName(filepath);

@@ -128,7 +128,7 @@ namespace CVLauncher
                         new System.Threading.Thread(ClientInstall).Start();
                         break;
                     case EMODE.LAUNCHUPDATE:
-                        new System.Threading.Thread(LuncherUpdate).Start();
+                        new System.Threading.Thread(LauncherUpdate).Start();
                         break;
                 }
             }
@@ -137,7 +137,7 @@ namespace CVLauncher
         /// <summary>
         /// 自分のアップデート
         /// </summary>
-        void LuncherUpdate()
+        void LauncherUpdate()
         {
             var result = System.Windows.Forms.DialogResult.OK;
             try

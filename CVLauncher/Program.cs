@@ -146,7 +146,7 @@ namespace CVLauncher
                             return;
                         }
                     }
-                    conf.InstallLuncher();
+                    conf.InstallLauncher();
                     
                     
                     System.Diagnostics.Process.Start(CustomString.MastersURL);
@@ -212,7 +212,7 @@ namespace CVLauncher
                         mutex.ReleaseMutex();
                         mutex.Close();
 
-                        if (!LauchClient(param.loginToken))
+                        if (!LaunchClient(param.loginToken))
                         {
                             System.Windows.Forms.MessageBox.Show(CustomString.Msg_LaunchClientFaild, CustomString.AppName);
                             System.Diagnostics.Process.Start(CustomString.MastersURL);
@@ -228,25 +228,25 @@ namespace CVLauncher
             }
         }
 
-        static bool LauchClient(string arg)
+        static bool LaunchClient(string loginToken)
         {
             var conf = Configure.Instance;
 
             string path = CustomString.ClientExecute;
 
             //トークンは一つの引数として渡すため、Windows のコマンドライン規則で引用する
-            string token = System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1");
-            string arg2 = string.Format("{0} \"{1}\"", CustomString.ClientArgPref, token);
+            string token = System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(loginToken, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1");
+            string clientArg = string.Format("{0} \"{1}\"", CustomString.ClientArgPref, token);
 
             if (Configure.IsAdministrator())
             {
-                return CreateLowProcess(string.Format("{0} {1}", path, arg2));
+                return CreateLowProcess(string.Format("{0} {1}", path, clientArg));
             }
             else
             {
                 try
                 {
-                    System.Diagnostics.Process.Start(path, arg2);
+                    System.Diagnostics.Process.Start(path, clientArg);
                     return true;
                 }
                 catch

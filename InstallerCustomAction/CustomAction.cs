@@ -26,13 +26,13 @@ namespace InstallerCustomAction
 
                 // GetTempFileName creates an empty file. Adding ".bat" gives a separate name that
                 // the shell will run as a batch script.
-                string batPath = Path.GetTempFileName();
-                string cmdPath = string.Format("{0}.bat", batPath);
+                string tempFile = Path.GetTempFileName();
+                string batPath = string.Format("{0}.bat", tempFile);
                 string cmdCommand = "";
 
                 //刪除資料夾的指令
                 if (Directory.Exists(GetAssetsDataPath())) cmdCommand += string.Format("@rmdir /s /q \"{0}\"\r\n", GetAssetsDataPath());
-                if (Directory.Exists(GetLocaSaveDataPath())) cmdCommand += string.Format("@rmdir /s /q \"{0}\"\r\n", GetLocaSaveDataPath());
+                if (Directory.Exists(GetLocalSaveDataPath())) cmdCommand += string.Format("@rmdir /s /q \"{0}\"\r\n", GetLocalSaveDataPath());
 
                 //刪除程式路徑下的檔案或資料夾指令
                 foreach (string name in deleteFilesOrDir)
@@ -56,13 +56,13 @@ namespace InstallerCustomAction
                 if (!string.IsNullOrEmpty(cmdCommand))
                 {
                     // The script deletes itself last. GetTempFileName already created an empty
-                    // file at batPath, so that file is removed too, along with the .bat copy.
+                    // file at tempFile, so that file is removed too, along with the .bat copy.
+                    cmdCommand += string.Format("@del \"{0}\"\r\n", tempFile);
                     cmdCommand += string.Format("@del \"{0}\"\r\n", batPath);
-                    cmdCommand += string.Format("@del \"{0}\"\r\n", cmdPath);
-                    File.WriteAllText(cmdPath, cmdCommand);
+                    File.WriteAllText(batPath, cmdCommand);
                     // The runas verb asks for elevation. Process.Start does not wait, so the
                     // deletions run after Uninstall returns.
-                    Process.Start(new ProcessStartInfo { UseShellExecute = true, Verb = "runas", FileName = cmdPath, WindowStyle = ProcessWindowStyle.Hidden });
+                    Process.Start(new ProcessStartInfo { UseShellExecute = true, Verb = "runas", FileName = batPath, WindowStyle = ProcessWindowStyle.Hidden });
                 }
             }
             catch (Exception e)
@@ -84,7 +84,7 @@ namespace InstallerCustomAction
             return string.Format("{0}\\Unity\\WebPlayer\\Cache\\{1}_CARAVAN\\", GetLocalLowFolderPath(), companyName.ToUpper().Replace(".", "_"));
         }
 
-        string GetLocaSaveDataPath()
+        string GetLocalSaveDataPath()
         {
             return string.Format("{0}\\{1}\\CARAVAN\\", GetLocalLowFolderPath(), companyName.ToUpper().Replace(".", "_"));
         }
