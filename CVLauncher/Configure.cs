@@ -174,7 +174,7 @@ namespace CVLauncher
             {
                 System.Diagnostics.Process.Start(psi);
             }
-            catch (System.ComponentModel.Win32Exception ex)
+            catch (System.ComponentModel.Win32Exception)
             {
                 return false;
             }

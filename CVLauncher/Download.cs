@@ -84,7 +84,7 @@ namespace CVLauncher
                 {
                     json = wc.DownloadString(url);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     return null;
                 }

@@ -157,7 +157,7 @@ namespace CVLauncher
 
                 System.Diagnostics.Process.Start(psi);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 System.Windows.Forms.MessageBox.Show(CustomString.Msg_DownloadFileBroken);
                 result = System.Windows.Forms.DialogResult.No;
@@ -209,7 +209,7 @@ namespace CVLauncher
                 }
                 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 System.Windows.Forms.MessageBox.Show(CustomString.Msg_DownloadFileBroken);
                 result = System.Windows.Forms.DialogResult.No;
@@ -245,7 +245,7 @@ namespace CVLauncher
                             System.IO.File.Delete(downloadFile);
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                             
                     }

@@ -230,8 +230,6 @@ namespace CVLauncher
 
         static bool LaunchClient(string loginToken)
         {
-            var conf = Configure.Instance;
-
             string path = CustomString.ClientExecute;
 
             //トークンは一つの引数として渡すため、Windows のコマンドライン規則で引用する

@@ -51,7 +51,7 @@ namespace CVLauncher
                     return deserializer.ReadObject(stream) as VersionInfo;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 //例外キャッチなので無視してよい
             }
@@ -91,7 +91,7 @@ namespace CVLauncher
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return true;
             }
@@ -124,7 +124,7 @@ namespace CVLauncher
                     return deserializer.ReadObject(stream) as VersionInfo;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 //例外キャッチなので無視してよい
             }
